@@ -21,7 +21,7 @@ public sealed partial class SolidWorksAdapter : SwDxfExport.Core.IPartThumbnailP
     private readonly SolidWorks.Interop.sldworks.ISldWorks application;
     /// <summary>
     /// Thread captured in the constructor. VerifyThread rejects calls from any other thread, and
-    /// also rejects all calls if this thread is not STA.
+    /// on Windows also rejects all calls if this thread is not STA.
     /// </summary>
     private readonly Thread ownerThread;
     /// <summary>
@@ -482,11 +482,13 @@ public sealed partial class SolidWorksAdapter : SwDxfExport.Core.IPartThumbnailP
 
     /// <summary>
     /// Because the STA check applies to the owner thread itself, an adapter built on an MTA thread
-    /// already fails in its constructor.
+    /// already fails in its constructor. COM apartments exist only on Windows, so elsewhere the
+    /// owner thread alone is checked.
     /// </summary>
     private void VerifyThread()
     {
-        if (!ReferenceEquals(Thread.CurrentThread, ownerThread) || ownerThread.GetApartmentState() != ApartmentState.STA)
+        if (!ReferenceEquals(Thread.CurrentThread, ownerThread)
+            || (ownerThread.GetApartmentState() != ApartmentState.STA && RuntimeInformation.IsOSPlatform(OSPlatform.Windows)))
             throw new SwAdapterException("Вызовы SOLIDWORKS разрешены только в исходном STA-потоке адаптера.");
     }
 
