@@ -977,11 +977,8 @@ public sealed class ExportViewModel : INotifyPropertyChanged, IDisposable
                     }
 
                     if (kind == ExportConflictKind.ExistingOutputFile
-                        && resolution == ConflictResolution.Skip)
-                    {
+                        && resolution == ConflictResolution.Overwrite)
                         hasExplicitOverwrite = true;
-                        continue;
-                    }
                     decisions[request] = resolution;
                 }
             }
