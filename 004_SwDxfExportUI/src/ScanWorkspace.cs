@@ -65,11 +65,11 @@ namespace SwDxfExport.UI
         }
 
         /// <summary>
-        /// Revision and Reusable are read in the same posted call, right after the scan, so they
-        /// describe the state the scan finished in. Reusable is true only when the session ended
+        /// ContextRevision and Fresh are read in the same posted call, right after the scan, so they
+        /// describe the state the scan finished in. Fresh is true only when the session ended
         /// Ready.
         /// </summary>
-        public Task<(ScanResult Result, int Revision, bool Reusable)> ScanAsync(CancellationToken cancellationToken, IProgress<ScanProgress> progress = null)
+        public Task<(ScanResult Scan, int ContextRevision, bool Fresh)> ScanAsync(CancellationToken cancellationToken, IProgress<ScanProgress> progress = null)
         {
             return OnAdapterThread(() => (
                 session.Scan(cancellationToken, progress),

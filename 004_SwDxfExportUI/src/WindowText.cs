@@ -46,6 +46,12 @@ namespace SwDxfExport.UI
         public static string LicenseCopy => Get("LicenseCopy");
         public static string LicenseImport => Get("LicenseImport");
         public static string LicenseClose => Get("LicenseClose");
+        public static string LicenseReadError => Get("LicenseReadError");
+        public static string LicenseMachineUnavailable => Get("LicenseMachineUnavailable");
+        public static string LicenseCopied => Get("LicenseCopied");
+        public static string LicenseCopyError => Get("LicenseCopyError");
+        public static string LicenseInvalid => Get("LicenseInvalid");
+        public static string LicenseImported => Get("LicenseImported");
         public static string Support => Get("Support");
         public static string LicenseBuy => Get("LicenseBuy");
         public static string About => Get("About");
