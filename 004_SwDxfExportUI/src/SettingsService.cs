@@ -52,15 +52,16 @@ namespace SwDxfExport.UI
 
         internal bool TrySave(ExportSettings settings)
         {
-            // Compares DestinationFolder, FileNameTemplate, FileNameSeparator, IncludeBendLines
-            // and AutoOpenReport. When all of them match the cached settings, nothing is written
-            // and the call reports success.
+            // Compares DestinationFolder, FileNameTemplate, FileNameSeparator, IncludeBendLines,
+            // AutoOpenReport and ShowThumbnails. When all of them match the cached settings,
+            // nothing is written and the call reports success.
             if (savedSettings != null
                 && savedSettings.DestinationFolder == settings.DestinationFolder
                 && savedSettings.FileNameTemplate == settings.FileNameTemplate
                 && savedSettings.FileNameSeparator == settings.FileNameSeparator
                 && savedSettings.IncludeBendLines == settings.IncludeBendLines
-                && savedSettings.AutoOpenReport == settings.AutoOpenReport)
+                && savedSettings.AutoOpenReport == settings.AutoOpenReport
+                && savedSettings.ShowThumbnails == settings.ShowThumbnails)
             {
                 return true;
             }
