@@ -87,7 +87,7 @@ public sealed partial class SolidWorksAdapter
 
         public void RecordMatchedPattern(Feature feature)
         {
-            var name = ((IFeature)feature).Name;
+            var name = feature.Name;
             // The same name matched again is not ambiguous; only a different name is.
             if (matchedPattern is not null && !string.Equals(matchedPattern, name, StringComparison.Ordinal))
                 ambiguousPattern = true;
@@ -101,7 +101,7 @@ public sealed partial class SolidWorksAdapter
             // A feature error is recorded only when it is not flagged as a warning, and a later
             // error replaces the earlier message.
             if (error != (int)swFeatureError_e.swFeatureErrorNone && !warning)
-                patternError = string.Format("Не удалось построить развёртку «{0}» (код SOLIDWORKS {1}).", ((IFeature)feature).Name, error);
+                patternError = string.Format("Не удалось построить развёртку «{0}» (код SOLIDWORKS {1}).", feature.Name, error);
         }
     }
 

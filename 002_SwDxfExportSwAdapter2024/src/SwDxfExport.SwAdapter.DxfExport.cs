@@ -151,7 +151,7 @@ public sealed partial class SolidWorksAdapter
             // closed. The lambda reads copy when it runs, after the assignment.
             cleanup.Push(() => CloseCopy(copyPath, copy));
             int open = 0, warning = 0;
-            copy = application.OpenDoc6(copyPath, 1, 1, "", ref open, ref warning);
+            copy = application.OpenDoc6(copyPath, (int)swDocumentTypes_e.swDocPART, 1, "", ref open, ref warning);
             // Any non-zero error code is a failure; warnings are only reported in the details.
             if (copy is null || open != 0)
                 throw new SwAdapterException("Не удалось открыть временную копию детали.",
@@ -246,7 +246,7 @@ public sealed partial class SolidWorksAdapter
                 int warnings = 0;
                 // Saves with the copy option, so the open document keeps its own path. Success
                 // needs both a true return and errors == 0.
-                if (!(bool)extension.SaveAs3(
+                if (!extension.SaveAs3(
                         copyPath,
                         (int)swSaveAsVersion_e.swSaveAsCurrentVersion,
                         (int)(swSaveAsOptions_e.swSaveAsOptions_Silent
@@ -381,7 +381,7 @@ public sealed partial class SolidWorksAdapter
     private static void ShowExportConfiguration(ModelDoc2 copy, string configuration)
     {
         if (GetConfigurationName(copy) == configuration) return;
-        if (!(bool)copy.ShowConfiguration2(configuration) || GetConfigurationName(copy) != configuration)
+        if (!copy.ShowConfiguration2(configuration) || GetConfigurationName(copy) != configuration)
             throw new SwAdapterException("Конфигурация «" + configuration + "» недоступна во временной копии.");
     }
 
@@ -392,7 +392,7 @@ public sealed partial class SolidWorksAdapter
     private static void RestoreConfiguration(ModelDoc2 copy, string original)
     {
         copy.ClearSelection2(true);
-        if (GetConfigurationName(copy) != original && !(bool)copy.ShowConfiguration2(original))
+        if (GetConfigurationName(copy) != original && !copy.ShowConfiguration2(original))
             throw new SwAdapterException("Не удалось восстановить конфигурацию временной детали.", original);
     }
 

@@ -72,7 +72,7 @@ public sealed partial class SolidWorksAdapter
         application.SetUserPreferenceStringListValue(preference, value);
         var actual = NormalizeMapList(application.GetUserPreferenceStringListValue(preference));
         EnsureDxfPreference(actual == NormalizeMapList(value),
-            $"{nameof(swUserPreferenceStringListValue_e.swDxfMappingFiles)}",
+            nameof(swUserPreferenceStringListValue_e.swDxfMappingFiles),
             "Expected=" + value + "; Actual=" + actual);
     }
 

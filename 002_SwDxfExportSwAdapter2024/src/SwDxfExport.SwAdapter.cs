@@ -150,7 +150,7 @@ public sealed partial class SolidWorksAdapter : SwDxfExport.Core.IPartThumbnailP
         SolidWorks.Interop.sldworks.Component2? root = null;
         try
         {
-            model = application.IActiveDoc2 as SolidWorks.Interop.sldworks.ModelDoc2;
+            model = application.IActiveDoc2;
             if (model is null)
             {
                 // With no active document, an info read returns (null, null), while a scan is an
