@@ -90,10 +90,10 @@ public sealed class ExportViewModel : INotifyPropertyChanged, IDisposable
         // below, no bend lines, auto-open report on, a space as separator and no thumbnails.
         var settings = settingsService?.Load() ?? new ExportSettings(
             "",
-            "{Обозначение}{Разделитель}{Конфигурация}{Разделитель}{Толщина}мм{Разделитель}{Материал}{Разделитель}{Количество}шт",
+            ExportSettings.DefaultFileNameTemplate,
             false,
             true,
-            " ",
+            ExportSettings.DefaultFileNameSeparator,
             false);
         destinationFolder = settings.DestinationFolder;
         fileNameTemplate = settings.FileNameTemplate;

@@ -41,10 +41,10 @@ namespace SwDxfExport.UI
                 // opened automatically, a space as separator, and no thumbnails.
                 savedSettings = new ExportSettings(
                     "",
-                    "{Обозначение}{Разделитель}{Конфигурация}{Разделитель}{Толщина}мм{Разделитель}{Материал}{Разделитель}{Количество}шт",
+                    ExportSettings.DefaultFileNameTemplate,
                     false,
                     true,
-                    " ",
+                    ExportSettings.DefaultFileNameSeparator,
                     false);
             }
             return savedSettings;

@@ -82,10 +82,10 @@ namespace SwDxfExport.UI
             // draft only. Nothing is written until Save.
             ResetCommand = new WindowCommand(() => SetDraft(new ExportSettings(
                 "",
-                "{Обозначение}{Разделитель}{Конфигурация}{Разделитель}{Толщина}мм{Разделитель}{Материал}{Разделитель}{Количество}шт",
+                ExportSettings.DefaultFileNameTemplate,
                 false,
                 true,
-                " ",
+                ExportSettings.DefaultFileNameSeparator,
                 false)), () => true);
             // Runs last because SetDraft refreshes the commands, which must already exist.
             SetDraft(settings);
