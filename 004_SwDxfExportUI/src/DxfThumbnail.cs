@@ -57,7 +57,7 @@ namespace SwDxfExport.UI
             /// returns the default tuple, so for example a LINE without code 11 ends at the origin.
             /// </summary>
             internal double Number(
-                int code) => fields.Find(@field => @field.Code == code).Value;
+                int code) => fields.Find(field => field.Code == code).Value;
 
             /// <summary>
             /// Collects every value with the code in file order, as the spline's knots (40) and
@@ -142,7 +142,7 @@ namespace SwDxfExport.UI
             {
                 // True only between the SECTION whose code 2 name is ENTITIES and the ENDSEC that
                 // closes it.
-                bool within = false;
+                bool inEntities = false;
                 // The entity being collected; it is finished and drawn when the next code 0 line
                 // arrives.
                 Entity entity = null;
@@ -166,13 +166,13 @@ namespace SwDxfExport.UI
                     // entity here is that SECTION marker.
                     if (field == 2 && entity?.Kind == "SECTION")
                     {
-                        within = value == "ENTITIES";
+                        inEntities = value == "ENTITIES";
                     }
                     // A code 0 ends the current entity, so that entity is handled now, before the
                     // new kind in value replaces it.
                     if (field == 0)
                     {
-                        if (within && entity != null)
+                        if (inEntities && entity != null)
                         {
                             switch (entity.Kind)
                             {
@@ -205,15 +205,15 @@ namespace SwDxfExport.UI
                         }
                         // Reading stops at the ENDSEC of ENTITIES, so later sections are never
                         // parsed.
-                        if (value == "ENDSEC" && within)
+                        if (value == "ENDSEC" && inEntities)
                         {
                             break;
                         }
                         // Section markers and entities outside ENTITIES also become the current
-                        // entity, but their fields are never added because within is false.
+                        // entity, but their fields are never added because inEntities is false.
                         entity = new Entity(value);
                     }
-                    else if (within)
+                    else if (inEntities)
                     {
                         entity?.Add(field, value);
                     }
@@ -221,10 +221,10 @@ namespace SwDxfExport.UI
             }
 
             // Bounds already account for the y-flip transform.
-            Rect geometry = drawing.Bounds;
-            double span = Math.Max(geometry.Width, geometry.Height);
+            Rect bounds = drawing.Bounds;
+            double span = Math.Max(bounds.Width, bounds.Height);
             // The negated comparison also rejects a NaN span.
-            if (geometry.IsEmpty || !(span > 0) || double.IsInfinity(span))
+            if (bounds.IsEmpty || !(span > 0) || double.IsInfinity(span))
             {
                 return null;
             }
@@ -232,12 +232,12 @@ namespace SwDxfExport.UI
             // The pen is 1/65 of the longer side, so thumbnails look alike at any scale; a
             // 130-unit part gets a 2-unit pen and a margin of 4 units on each side.
             double width = span / 65;
-            geometry.Inflate(2 * width, 2 * width);
+            bounds.Inflate(2 * width, 2 * width);
             using (DrawingContext drawn = image.Open())
             {
                 // The white rectangle sets the image bounds, so the margin stays visible around
                 // the geometry.
-                drawn.DrawRectangle(Brushes.White, null, geometry);
+                drawn.DrawRectangle(Brushes.White, null, bounds);
                 drawn.DrawGeometry(null, new Pen(Brushes.DarkSlateGray, width), drawing);
             }
             var source = new DrawingImage(image);

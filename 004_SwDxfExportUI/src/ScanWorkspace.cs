@@ -51,7 +51,6 @@ namespace SwDxfExport.UI
 
         public Task<DocumentInfo> ReadDocumentAsync()
         {
-            ISolidWorksAdapter adapter = this.adapter;
             return OnAdapterThread(() => adapter.GetActiveDocument());
         }
 

@@ -12,11 +12,10 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using SwDxfExport.Core;
-using ModuleLog = SwDxfExport.Core.ILog;
 
 namespace SwDxfExport.UI;
 
-public sealed class TraceLog : ModuleLog
+public sealed class TraceLog : ILog
 {
     /// <summary>
     /// Example: a 2,097,100-byte file plus a 200-byte entry makes 2,097,300 bytes, above 2,097,152,
