@@ -173,7 +173,7 @@ namespace SwDxfExport.Core
 
             var fileName = new StringBuilder();
             var empty = new List<string>();
-            bool lossyNames = false;
+            bool hasInvalidCharacters = false;
 
             foreach (Match match in TemplateParts.Matches(template))
             {
@@ -202,7 +202,7 @@ namespace SwDxfExport.Core
                 foreach (var character in part)
                 {
                     var replace = RequiresReplacement(character);
-                    lossyNames |= replace;
+                    hasInvalidCharacters |= replace;
                     fileName.Append(replace ? '_' : character);
                 }
             }
@@ -239,7 +239,7 @@ namespace SwDxfExport.Core
                 }
             }
 
-            return new DxfFileNameResult(name, null, empty, lossyNames);
+            return new DxfFileNameResult(name, null, empty, hasInvalidCharacters);
         }
 
         /// <summary>Relative Material/Thickness folder under the explicitly selected root.</summary>
